@@ -10,12 +10,11 @@ namespace FistVR
         // Static because the player has one body, however many hitboxes it has; the host resets it.
         public static float PlayerHealth = MaxPlayerHealth;
 
-        public float DamageMultiplier = 1f;
         public float DamageTaken;
 
         public void Damage(Damage d)
         {
-            float amount = d.Dam_TotalKinetic * DamageMultiplier;
+            float amount = d.Dam_TotalKinetic;
             DamageTaken += amount;
             PlayerHealth = Mathf.Max(0f, PlayerHealth - amount);
         }

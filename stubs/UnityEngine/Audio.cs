@@ -9,35 +9,28 @@ namespace UnityEngine
     {
         private float[] m_data;
 
-        // samples counts frames: one sample per channel each.
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length { get { return samples / (float)frequency; } }
+        // m_samples counts frames: one sample per channel each.
+        private int m_samples;
+        private int m_channels;
+        private int m_frequency;
+
+        public float length { get { return m_samples / (float)m_frequency; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             return new AudioClip
             {
-                name = name, samples = lengthSamples, channels = channels, frequency = frequency,
+                name = name, m_samples = lengthSamples, m_channels = channels, m_frequency = frequency,
                 m_data = new float[lengthSamples * channels]
             };
         }
 
-        // offsetSamples counts frames; a write or read past the end wraps to the start, as the engine documents.
+        // offsetSamples counts frames; a write past the end wraps to the start, as the engine documents.
         public bool SetData(float[] data, int offsetSamples)
         {
-            if (data.Length == 0 || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
+            if (data.Length == 0 || offsetSamples < 0 || offsetSamples >= m_samples) return false;
+            int start = offsetSamples * m_channels;
             for (int i = 0; i < data.Length; i++) m_data[(start + i) % m_data.Length] = data[i];
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data.Length == 0 || offsetSamples < 0 || offsetSamples >= samples) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = m_data[(start + i) % m_data.Length];
             return true;
         }
     }

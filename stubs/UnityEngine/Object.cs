@@ -29,7 +29,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
-        public static implicit operator bool(Object o) { return o != null; }
         public override bool Equals(object o) { return o is Object && this == (Object)o; }
         public override int GetHashCode() { return base.GetHashCode(); }
 
@@ -145,8 +144,6 @@ namespace UnityEngine
         readonly Transform m_transform;
         bool m_activeSelf = true;
         internal bool m_prefab;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {

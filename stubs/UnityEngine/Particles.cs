@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's particle systems (UnityEngine.ParticleSystem, its renderer and
 // AnimationCurve): state only, no particles are simulated; the modules keep the values set on them.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -9,58 +8,27 @@ namespace UnityEngine
     public enum ParticleSystemSimulationSpace { Local, World, Custom }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10 }
 
-    public struct Keyframe
-    {
-        public float time { get; set; }
-        public float value { get; set; }
-
-        public Keyframe(float time, float value) : this() { this.time = time; this.value = value; }
-    }
-
     public class AnimationCurve
     {
-        // Kept sorted by time.
-        private readonly List<Keyframe> m_keys = new List<Keyframe>();
-
-        public int length { get { return m_keys.Count; } }
-        public Keyframe[] keys { get { return m_keys.ToArray(); } }
+        // (time, value) pairs, kept sorted by time.
+        private readonly List<Vector2> m_keys = new List<Vector2>();
 
         // Returns the new key's index, or -1 when a key already sits at that time.
         public int AddKey(float time, float value)
         {
             int i = 0;
-            while (i < m_keys.Count && m_keys[i].time < time) i++;
-            if (i < m_keys.Count && m_keys[i].time == time) return -1;
-            m_keys.Insert(i, new Keyframe(time, value));
+            while (i < m_keys.Count && m_keys[i].x < time) i++;
+            if (i < m_keys.Count && m_keys[i].x == time) return -1;
+            m_keys.Insert(i, new Vector2(time, value));
             return i;
-        }
-
-        // Linear between keys (the engine eases with tangents); held flat outside the first and last key.
-        public float Evaluate(float time)
-        {
-            if (m_keys.Count == 0) return 0f;
-            if (time <= m_keys[0].time) return m_keys[0].value;
-            for (int i = 1; i < m_keys.Count; i++)
-            {
-                Keyframe a = m_keys[i - 1], b = m_keys[i];
-                if (time <= b.time) return a.value + (b.value - a.value) * (time - a.time) / (b.time - a.time);
-            }
-            return m_keys[m_keys.Count - 1].value;
-        }
-
-        internal AnimationCurve Copy()
-        {
-            var c = new AnimationCurve();
-            c.m_keys.AddRange(m_keys);
-            return c;
         }
     }
 
     public class ParticleSystem : Component
     {
         // The modules are views onto this, as in the engine, so `var main = ps.main; main.loop = false;`
-        // changes the system. Curves and burst arrays are copied on the way in and out and so never
-        // change in place: a member-wise copy of Data is a full copy.
+        // changes the system. Burst arrays are copied on the way in, so a member-wise copy of Data is
+        // a full copy (curves are set once and never changed).
         private class Data
         {
             public bool loop = true, playOnAwake = true;
@@ -110,12 +78,6 @@ namespace UnityEngine
             m_playing = m_data.playOnAwake;
         }
 
-        private static MinMaxCurve Own(MinMaxCurve c)
-        {
-            if (c.curve != null) c.curve = c.curve.Copy();
-            return c;
-        }
-
         public struct MinMaxCurve
         {
             public float constantMin { get; set; }
@@ -147,10 +109,10 @@ namespace UnityEngine
             public bool playOnAwake { get { return m_ps.m_data.playOnAwake; } set { m_ps.m_data.playOnAwake = value; } }
             public int maxParticles { get { return m_ps.m_data.maxParticles; } set { m_ps.m_data.maxParticles = value; } }
             public ParticleSystemSimulationSpace simulationSpace { get { return m_ps.m_data.simulationSpace; } set { m_ps.m_data.simulationSpace = value; } }
-            public MinMaxCurve startLifetime { get { return Own(m_ps.m_data.startLifetime); } set { m_ps.m_data.startLifetime = Own(value); } }
-            public MinMaxCurve startSpeed { get { return Own(m_ps.m_data.startSpeed); } set { m_ps.m_data.startSpeed = Own(value); } }
-            public MinMaxCurve startSize { get { return Own(m_ps.m_data.startSize); } set { m_ps.m_data.startSize = Own(value); } }
-            public MinMaxCurve gravityModifier { get { return Own(m_ps.m_data.gravityModifier); } set { m_ps.m_data.gravityModifier = Own(value); } }
+            public MinMaxCurve startLifetime { get { return m_ps.m_data.startLifetime; } set { m_ps.m_data.startLifetime = value; } }
+            public MinMaxCurve startSpeed { get { return m_ps.m_data.startSpeed; } set { m_ps.m_data.startSpeed = value; } }
+            public MinMaxCurve startSize { get { return m_ps.m_data.startSize; } set { m_ps.m_data.startSize = value; } }
+            public MinMaxCurve gravityModifier { get { return m_ps.m_data.gravityModifier; } set { m_ps.m_data.gravityModifier = value; } }
         }
 
         public struct EmissionModule
@@ -159,18 +121,9 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps) { m_ps = ps; }
 
             public bool enabled { get { return m_ps.m_data.emissionEnabled; } set { m_ps.m_data.emissionEnabled = value; } }
-            public MinMaxCurve rateOverTime { get { return Own(m_ps.m_data.rateOverTime); } set { m_ps.m_data.rateOverTime = Own(value); } }
-            public int burstCount { get { return m_ps.m_data.bursts.Length; } }
+            public MinMaxCurve rateOverTime { get { return m_ps.m_data.rateOverTime; } set { m_ps.m_data.rateOverTime = value; } }
 
             public void SetBursts(Burst[] bursts) { m_ps.m_data.bursts = (Burst[])bursts.Clone(); }
-
-            // Fills as many as fit and returns how many were written.
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, m_ps.m_data.bursts.Length);
-                Array.Copy(m_ps.m_data.bursts, bursts, n);
-                return n;
-            }
         }
 
         public struct ShapeModule
@@ -190,7 +143,7 @@ namespace UnityEngine
 
             public bool enabled { get { return m_ps.m_data.limitEnabled; } set { m_ps.m_data.limitEnabled = value; } }
             public float dampen { get { return m_ps.m_data.dampen; } set { m_ps.m_data.dampen = value; } }
-            public MinMaxCurve limit { get { return Own(m_ps.m_data.limit); } set { m_ps.m_data.limit = Own(value); } }
+            public MinMaxCurve limit { get { return m_ps.m_data.limit; } set { m_ps.m_data.limit = value; } }
         }
 
         public struct SizeOverLifetimeModule
@@ -199,7 +152,7 @@ namespace UnityEngine
             internal SizeOverLifetimeModule(ParticleSystem ps) { m_ps = ps; }
 
             public bool enabled { get { return m_ps.m_data.sizeEnabled; } set { m_ps.m_data.sizeEnabled = value; } }
-            public MinMaxCurve size { get { return Own(m_ps.m_data.size); } set { m_ps.m_data.size = Own(value); } }
+            public MinMaxCurve size { get { return m_ps.m_data.size; } set { m_ps.m_data.size = value; } }
         }
     }
 

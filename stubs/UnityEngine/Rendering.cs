@@ -20,7 +20,7 @@ namespace UnityEngine
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum FilterMode { Point, Bilinear, Trilinear }
 
@@ -51,24 +51,24 @@ namespace UnityEngine
         // The engine keeps ints as floats, so SetInt and SetFloat share one store.
         private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
         private readonly Dictionary<int, Color> m_colors = new Dictionary<int, Color>();
-        private readonly Dictionary<int, Texture> m_textures = new Dictionary<int, Texture>();
+        private readonly Dictionary<int, Texture2D> m_textures = new Dictionary<int, Texture2D>();
         private readonly HashSet<string> m_keywords = new HashSet<string>();
         private readonly Dictionary<string, string> m_tags = new Dictionary<string, string>();
 
-        public Shader shader { get; set; }
+        private readonly Shader m_shader;
         // 2000 is the Geometry queue an opaque shader draws in.
         public int renderQueue { get; set; } = 2000;
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { m_shader = shader; }
 
         public Material(Material source)
         {
             name = source.name;
-            shader = source.shader;
+            m_shader = source.m_shader;
             renderQueue = source.renderQueue;
             m_floats = new Dictionary<int, float>(source.m_floats);
             m_colors = new Dictionary<int, Color>(source.m_colors);
-            m_textures = new Dictionary<int, Texture>(source.m_textures);
+            m_textures = new Dictionary<int, Texture2D>(source.m_textures);
             m_keywords = new HashSet<string>(source.m_keywords);
             m_tags = new Dictionary<string, string>(source.m_tags);
         }
@@ -82,64 +82,41 @@ namespace UnityEngine
         public void SetInt(string name, int value) { SetInt(Shader.PropertyToID(name), value); }
         public void SetColor(int id, Color value) { m_colors[id] = value; }
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
-        public void SetTexture(int id, Texture value) { m_textures[id] = value; }
-        public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
+        public void SetTexture(int id, Texture2D value) { m_textures[id] = value; }
 
-        // A property the material does not hold reads as zero, black or null.
-        public float GetFloat(int id) { float v; m_floats.TryGetValue(id, out v); return v; }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
-        public int GetInt(int id) { return (int)GetFloat(id); }
-        public int GetInt(string name) { return GetInt(Shader.PropertyToID(name)); }
+        // A colour the material does not hold reads as black with no alpha.
         public Color GetColor(int id) { Color v; m_colors.TryGetValue(id, out v); return v; }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
-        public Texture GetTexture(int id) { Texture v; m_textures.TryGetValue(id, out v); return v; }
-        public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
 
         public void SetOverrideTag(string tag, string value) { m_tags[tag] = value; }
-        // There are no shader tags to fall back on, so searchFallbacks changes nothing.
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            string v;
-            return m_tags.TryGetValue(tag, out v) ? v : defaultValue;
-        }
-
         public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
         public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
     }
 
-    public class Texture : Object
+    public class Texture2D : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-        public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-    }
-
-    public class Texture2D : Texture
-    {
+        private readonly int m_width;
+        private readonly int m_height;
         private Color32[] m_pixels;
 
-        public TextureFormat format { get; private set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
-            this.format = format;
+            m_width = width;
+            m_height = height;
             m_pixels = new Color32[width * height];
         }
 
         public void SetPixels32(Color32[] colors)
         {
-            if (colors.Length != m_pixels.Length)
+            if (colors.Length != m_width * m_height)
                 throw new ArgumentException("SetPixels32 needs width * height pixels");
             m_pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32() { return (Color32[])m_pixels.Clone(); }
-
-        // The pixels are already where GetPixels32 reads them; there is no GPU copy to upload.
+        // The pixels are already kept here; there is no GPU copy to upload.
         public void Apply(bool updateMipmaps = true) { }
     }
 
@@ -187,7 +164,6 @@ namespace UnityEngine
         public bool isEmpty { get { return m_colors.Count == 0; } }
 
         public void SetColor(int id, Color value) { m_colors[id] = value; }
-        public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public Color GetColor(int id) { Color v; m_colors.TryGetValue(id, out v); return v; }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public void Clear() { m_colors.Clear(); }
@@ -208,8 +184,6 @@ namespace UnityEngine
         public Material sharedMaterial { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-
-        public bool HasPropertyBlock() { return m_block != null; }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {

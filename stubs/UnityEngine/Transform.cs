@@ -18,11 +18,7 @@ namespace UnityEngine
         public Quaternion localRotation { get { return m_localRotation; } set { m_localRotation = value; } }
         public Vector3 localScale { get { return m_localScale; } set { m_localScale = value; } }
 
-        public Transform parent
-        {
-            get { return m_parent; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent { get { return m_parent; } }
 
         public int childCount { get { return m_children.Count; } }
         public Transform GetChild(int index) { return m_children[index]; }
@@ -50,11 +46,6 @@ namespace UnityEngine
             set { rotation = Quaternion.LookRotation(value); }
         }
 
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
-
-        public void SetParent(Transform newParent) { SetParent(newParent, true); }
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 pos = position;
@@ -81,7 +72,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
         // A zero scale flattens the axis; the engine then gives 0 rather than infinity.
         static float Divide(float v, float s) { return s == 0f ? 0f : v / s; }
