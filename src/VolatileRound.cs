@@ -283,9 +283,9 @@ namespace BeamBMG
                     if (dmg != null && !doneDamage.Contains(dmg) && HasLineOfSight(centre, p, col))
                     {
                         doneDamage.Add(dmg);
-                        // Damage falls to half at the edge, not to zero. With radius 9, d 4.5
-                        // gives 0.75 of PropDamage and d 9 gives 0.5.
-                        float f = PropDamage * (1f - 0.5f * Mathf.Clamp01(d / BlastRadius));
+                        // Damage fades to nothing at the edge. With radius 9, d 4.5 gives half
+                        // of PropDamage and d 9 gives none.
+                        float f = PropDamage * (1f - Mathf.Clamp01(d / BlastRadius));
                         if (f > 0f) dmg.Damage(MakeDamage(f, p, dir));
                     }
                 }
@@ -314,8 +314,8 @@ namespace BeamBMG
                 // Hitboxes within 1.5 m are hurt without a line-of-sight check.
                 if (d > 1.5f && !HasLineOfSight(centre, tp, null)) continue;
 
-                // Falls to half at the edge. With radius 8, d 4 gives 75000 of the 100000.
-                float dmg = PlayerBlastDamage * (1f - 0.5f * Mathf.Clamp01(d / PlayerBlastRadius));
+                // Fades to nothing at the edge. With radius 8, d 4 gives 50000 of the 100000.
+                float dmg = PlayerBlastDamage * (1f - Mathf.Clamp01(d / PlayerBlastRadius));
                 Vector3 hitDir = (d > 0.001f) ? (tp - centre) / d : Vector3.up;
                 PlayerHarm.Hurt(hb, dmg, tp, hitDir);
             }

@@ -153,18 +153,21 @@ namespace BeamBMG.Tests
             Assert.Equal(0f, hitboxBody.velocity.sqrMagnitude);
         }
 
+        // As the tooltips say: the player's and the props' damage fade to nothing at their radius.
         [Fact]
-        public void PlayerDamageFallsToHalfAtEdge()
+        public void BlastDamageFadesToNothingAtEdge()
         {
             FVRPlayerHitbox centre = AddHitbox(Centre);
             FVRPlayerHitbox edge = AddHitbox(Centre + new Vector3(7.9f, 0f, 0f));
             FVRPlayerHitbox outside = AddHitbox(Centre + new Vector3(0f, 0f, 8.2f));
+            DamageableProp prop = AddProp(Centre + new Vector3(-8.7f, 0f, 0f));   // nearest face 8.45 m off
 
             Burst();
 
             Assert.Equal(100000f, centre.DamageTaken, 1f);
-            Assert.Equal(100000f * (1f - 0.5f * 7.9f / 8f), edge.DamageTaken, 1f);
+            Assert.Equal(100000f * (1f - 7.9f / 8f), edge.DamageTaken, 1f);
             Assert.Equal(0f, outside.DamageTaken);
+            Assert.Equal(500000f * (1f - 8.45f / 9f), prop.DamageTaken, 1f);
         }
 
         [Fact]
@@ -176,7 +179,7 @@ namespace BeamBMG.Tests
 
             Burst();
 
-            Assert.Equal(100000f * (1f - 0.5f / 8f), near.DamageTaken, 1f);
+            Assert.Equal(100000f * (1f - 1f / 8f), near.DamageTaken, 1f);
             Assert.Equal(0f, far.DamageTaken);
         }
 
