@@ -108,7 +108,7 @@ namespace BeamBMG
 
             // Three light tiers without shadows, each with its own radius, peak and falloff.
             float TT = Mathf.Max(s.ExplosionLightRange, 50f);
-            // A negative intensity is clamped to zero, which leaves the mid and far tiers dark.
+            // A negative intensity is clamped to zero, which leaves every tier dark.
             float II = Mathf.Max(s.ExplosionLightIntensity, 0f);
             // The flash radius is at least 25. The mid tier covers 30% of the light range, so at
             // least 15 given the 50 minimum.
@@ -120,7 +120,7 @@ namespace BeamBMG
             };
             float[] peak =
             {
-                30f,
+                II * 2.5f,
                 II * 1.4f,
                 II
             };

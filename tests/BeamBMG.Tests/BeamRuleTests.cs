@@ -211,5 +211,17 @@ namespace BeamBMG.Tests
             Assert.NotNull(fx);
             Assert.All(lights, l => Assert.False(l.enabled));
         }
+
+        // Every tier, the flash too, is scaled from ExplosionLightIntensity, so 0 turns them all off.
+        [Fact]
+        public void ExplosionFxLightsFollowIntensitySetting()
+        {
+            VolatileRound round = LooseRound(RoundPrefab(BeamPrefab()), new Vector3(0f, 5f, 0f));
+            round.ExplosionLightIntensity = 0f;
+            BeamExplosionFx.Spawn(Vector3.zero, Vector3.up, round);
+            Run(0.1f);
+            Assert.All(Object.FindObjectOfType<BeamExplosionFx>().GetComponentsInChildren<Light>(),
+                l => Assert.Equal(0f, l.intensity));
+        }
     }
 }
