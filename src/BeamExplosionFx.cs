@@ -92,7 +92,7 @@ namespace BeamBMG
             AudioClip boom = GetBoom();
             // The whole effect is destroyed after a fixed lifetime. The duration is tied to
             // the clip length, so the boom is never cut off.
-            Destroy(base.gameObject, Mathf.Max(5f, boom.length + 0.5f));
+            Destroy(gameObject, Mathf.Max(5f, boom.length + 0.5f));
 
             // Scales all sizes and speeds: FireballSize 5 gives k = 1 and 10 gives 2. k is never
             // below 0.2.
@@ -107,22 +107,22 @@ namespace BeamBMG
             }
 
             // Three light tiers without shadows, each with its own radius, peak and falloff.
-            float TT = Mathf.Max(s.ExplosionLightRange, 50f);
+            float lightRange = Mathf.Max(s.ExplosionLightRange, 50f);
             // A negative intensity is clamped to zero, which leaves every tier dark.
-            float II = Mathf.Max(s.ExplosionLightIntensity, 0f);
+            float lightIntensity = Mathf.Max(s.ExplosionLightIntensity, 0f);
             // The flash radius is at least 25. The mid tier covers 30% of the light range, so at
             // least 15 given the 50 minimum.
             float[] radius =
             {
                 Mathf.Max(s.BlastRadius * 3.5f, 25f),       // Flash: bright and short
-                TT * 0.30f,                // Mid: fire colour
-                TT                         // Far: dim glow
+                lightRange * 0.30f,        // Mid: fire colour
+                lightRange                 // Far: dim glow
             };
             float[] peak =
             {
-                II * 2.5f,
-                II * 1.4f,
-                II
+                lightIntensity * 2.5f,
+                lightIntensity * 1.4f,
+                lightIntensity
             };
             m_lightFalloff = new float[] { 2.6f, 2.2f, 1.8f };
 
@@ -285,7 +285,7 @@ namespace BeamBMG
             m_sparkMat.SetFloat(ZWriteId, 0f);
             m_sparkMat.SetTexture(MainTexId, s_sparkTex);
             // A black base colour with additive blending lets only the HDR emission show.
-            m_sparkMat.SetColor(ColorId, new Color(0f, 0f, 0f, 1f));
+            m_sparkMat.SetColor(ColorId, Color.black);
             m_sparkMat.SetColor(EmissionId, new Color(14.0f, 10.92f, 5.6f, 1f));
             m_sparkMat.renderQueue = 3005;
             // Spark lifetimes top out at LightLife, so no spark outlives the lights.
@@ -299,7 +299,7 @@ namespace BeamBMG
             m_emberMat.SetFloat(DstBlendId, (float)BlendMode.One);
             m_emberMat.SetFloat(ZWriteId, 0f);
             m_emberMat.SetTexture(MainTexId, s_glowTex);
-            m_emberMat.SetColor(ColorId, new Color(0f, 0f, 0f, 1f));
+            m_emberMat.SetColor(ColorId, Color.black);
             m_emberMat.SetColor(EmissionId, new Color(8.0f, 3.2f, 0.64f, 1f));
             m_emberMat.renderQueue = 3004;
             MakeSparkSystem("Embers", m_emberMat, position, 70, 1.2f, 2.6f,
@@ -536,9 +536,8 @@ namespace BeamBMG
         private void UpdateLight()
         {
             if (m_lights == null) return;
-            float c = LightLife;
             // The lights run on their own 1.1 s clock, independent of the puff lifetimes.
-            float u = m_age / c;
+            float u = m_age / LightLife;
             // Kill the lights right after LightLife, even if the fx itself outlives them.
             bool dead = u >= 1f;
             // Ramps from 0 to 1 over the first 30 ms.
@@ -561,8 +560,7 @@ namespace BeamBMG
                 }
                 // Example: flash tier with peak 30, u = 0.5 and falloff 2.6 gives 30 × 0.5^2.6 ≈
                 // 4.9, times the flicker.
-                float env = m_lightPeaks[i] * upper * Mathf.Pow(1f - u, m_lightFalloff[i]) * flicker;
-                l.intensity = env;
+                l.intensity = m_lightPeaks[i] * upper * Mathf.Pow(1f - u, m_lightFalloff[i]) * flicker;
                 l.color = ramp;
             }
         }
@@ -595,7 +593,7 @@ namespace BeamBMG
                 m.uv = new Vector2[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) };
                 m.normals = new Vector3[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back };
                 m.triangles = new int[] { 0, 2, 1, 0, 3, 2, 0, 1, 2, 0, 2, 3 }; // faces both sides
-                m.bounds = new Bounds(Vector3.zero, new Vector3(1f, 1f, 1f));
+                m.bounds = new Bounds(Vector3.zero, Vector3.one);
                 s_quad = m;
             }
             if (s_fireTex == null)
@@ -776,54 +774,52 @@ namespace BeamBMG
         {
             // Built once and shared by every effect.
             if (s_boom != null) return s_boom;
+            // 52920 samples at 22050 Hz; with this clip, Build's lifetime is max(5, 2.4 + 0.5)
+            // = 5 s.
+            int n = 52920; // 2.4 s
+            float[] data = new float[n];
+            System.Random rnd = new System.Random(1337);
+            float lp = 0f, lp2 = 0f;
+            const float cut = 7f;
+            const float q0 = 0.03f;
+            for (int i = 0; i < n; ++i)
             {
-                // 52920 samples at 22050 Hz; with this clip, Build's lifetime is max(5, 2.4 + 0.5)
-                // = 5 s.
-                int n = 52920; // 2.4 s
-                float[] data = new float[n];
-                System.Random rnd = new System.Random(1337);
-                float lp = 0f, lp2 = 0f;
-                const float cut = 7f;
-                const float q0 = 0.03f;
-                for (int i = 0; i < n; ++i)
-                {
-                    // 22050 is the sample rate; it must match the rate passed to AudioClip.Create,
-                    // or the boom plays at the wrong pitch and length.
-                    float t = i / 22050f;
-                    float white = (float)(rnd.NextDouble() * 2.0 - 1.0);
-                    // The filter coefficient starts at 0.53 and decays toward 0.03, so the crack
-                    // dulls as it rings out.
-                    float cof = q0 + 0.5f * Mathf.Exp(-t * cut);
-                    lp += cof * (white - lp);
-                    lp2 += cof * (lp - lp2);
-                    // The 4 ms attack ramp starts the clip from zero instead of with a jump.
-                    float crackAmp = 3.2f * Mathf.Exp(-t * 2.2f) * Mathf.Clamp01(t / 0.004f);
-                    float crack = lp2 * crackAmp;
-                    // Phase is the integral of a frequency of 35 + 55·e^(-6t) Hz, so the body
-                    // sweeps down from 90 Hz at the hit toward 35 Hz.
-                    float phase = 2f * Mathf.PI * (35f * t + 55f * (1f - Mathf.Exp(-6f * t)) / 6f);
-                    float bodyAmp = 0.9f * Mathf.Exp(-t * 3.5f) * Mathf.Clamp01(t / 0.004f);
-                    float body = Mathf.Sin(phase) * bodyAmp;
-                    // tanh soft-clips the sum into (-1, 1).
-                    data[i] = (float)System.Math.Tanh(crack + body);
-                }
-                // Normalise and fade out the tail so the clip ends on silence.
-                float peak = 0f;
-                for (int i = 0; i < n; ++i) peak = Mathf.Max(peak, Mathf.Abs(data[i]));
-                // 1102 samples ≈ 50 ms at 22050 Hz.
-                int fadeN = 1102; // 50 ms
-                for (int i = 0; i < n; ++i)
-                {
-                    // Normalises the peak to 0.95; an all-zero buffer keeps a gain of 1.
-                    float g = (peak > 0f ? 0.95f / peak : 1f);
-                    if (i > n - fadeN) g *= (n - i) / (float)fadeN;
-                    data[i] *= g;
-                }
-                // Mono, 22050 Hz, fully loaded rather than streamed.
-                s_boom = AudioClip.Create("BeamBoom", n, 1, 22050, false);
-                s_boom.SetData(data, 0);
-                return s_boom;
+                // 22050 is the sample rate; it must match the rate passed to AudioClip.Create,
+                // or the boom plays at the wrong pitch and length.
+                float t = i / 22050f;
+                float white = (float)(rnd.NextDouble() * 2.0 - 1.0);
+                // The filter coefficient starts at 0.53 and decays toward 0.03, so the crack
+                // dulls as it rings out.
+                float cof = q0 + 0.5f * Mathf.Exp(-t * cut);
+                lp += cof * (white - lp);
+                lp2 += cof * (lp - lp2);
+                // The 4 ms attack ramp starts the clip from zero instead of with a jump.
+                float crackAmp = 3.2f * Mathf.Exp(-t * 2.2f) * Mathf.Clamp01(t / 0.004f);
+                float crack = lp2 * crackAmp;
+                // Phase is the integral of a frequency of 35 + 55·e^(-6t) Hz, so the body
+                // sweeps down from 90 Hz at the hit toward 35 Hz.
+                float phase = 2f * Mathf.PI * (35f * t + 55f * (1f - Mathf.Exp(-6f * t)) / 6f);
+                float bodyAmp = 0.9f * Mathf.Exp(-t * 3.5f) * Mathf.Clamp01(t / 0.004f);
+                float body = Mathf.Sin(phase) * bodyAmp;
+                // tanh soft-clips the sum into (-1, 1).
+                data[i] = (float)System.Math.Tanh(crack + body);
             }
+            // Normalise and fade out the tail so the clip ends on silence.
+            float peak = 0f;
+            for (int i = 0; i < n; ++i) peak = Mathf.Max(peak, Mathf.Abs(data[i]));
+            // 1102 samples ≈ 50 ms at 22050 Hz.
+            int fadeN = 1102; // 50 ms
+            for (int i = 0; i < n; ++i)
+            {
+                // Normalises the peak to 0.95; an all-zero buffer keeps a gain of 1.
+                float g = (peak > 0f ? 0.95f / peak : 1f);
+                if (i > n - fadeN) g *= (n - i) / (float)fadeN;
+                data[i] *= g;
+            }
+            // Mono, 22050 Hz, fully loaded rather than streamed.
+            s_boom = AudioClip.Create("BeamBoom", n, 1, 22050, false);
+            s_boom.SetData(data, 0);
+            return s_boom;
         }
     }
 }
