@@ -146,8 +146,8 @@ namespace BeamBMG
                 // are constant for the same reason.
                 FillTube(m_flareMeshes[i], FlareRings, GetFlareRadii(i, m_flareLen), 1f);
 
-                var fmf = fGo.AddComponent<MeshFilter>(); fmf.sharedMesh = m_flareMeshes[i];
-                var fr  = fGo.AddComponent<MeshRenderer>(); SetupRenderer(fr, tinted);
+                fGo.AddComponent<MeshFilter>().sharedMesh = m_flareMeshes[i];
+                SetupRenderer(fGo.AddComponent<MeshRenderer>(), tinted);
                 m_flareT[i] = fGo.transform;
 
                 GameObject sGo = new GameObject(names[i] + "Shaft");
@@ -155,9 +155,9 @@ namespace BeamBMG
                 m_shaftMeshes[i] = new Mesh { name = names[i] + "ShaftMesh" };
                 float[] sr = { m_widths[i] * 0.5f, m_widths[i] * 0.5f };
                 FillTube(m_shaftMeshes[i], 2, sr, 1f);
-                var smf  = sGo.AddComponent<MeshFilter>(); smf.sharedMesh = m_shaftMeshes[i];
-                var smrd = sGo.AddComponent<MeshRenderer>(); SetupRenderer(smrd, tinted);
-                m_shaftT[i] = sGo.transform; m_shaftR[i] = smrd;
+                sGo.AddComponent<MeshFilter>().sharedMesh = m_shaftMeshes[i];
+                var shaftRenderer = sGo.AddComponent<MeshRenderer>(); SetupRenderer(shaftRenderer, tinted);
+                m_shaftT[i] = sGo.transform; m_shaftR[i] = shaftRenderer;
             }
 
             if (s.LightIntensity > 0f)
@@ -317,16 +317,16 @@ namespace BeamBMG
 
                 // Range: the gap times the overlap factor, clamped into the configured
                 // band. The intensity is compensated where the clamp binds.
-                float dStar = Mathf.Clamp(gap * m_pathOverlap, m_pathMinRange, m_pathMaxRange);
+                float range = Mathf.Clamp(gap * m_pathOverlap, m_pathMinRange, m_pathMaxRange);
                 // Example: gap 2 with overlap 1.5 wants range 3. A minimum of 4 raises it to 4,
                 // and intensity drops by 3/4 = 0.75.
-                float dStarCompensation = Mathf.Clamp(m_pathOverlap * gap / dStar, 0.1f, 3f);
+                float compensation = Mathf.Clamp(m_pathOverlap * gap / range, 0.1f, 3f);
 
                 l.enabled   = true;
                 l.transform.position = m_origin + m_dir * t;
-                l.range     = dStar;
+                l.range     = range;
                 // m_fade comes from Update, which runs before LateUpdate in the same frame.
-                l.intensity = m_pathIntensity * dStarCompensation * m_fade;
+                l.intensity = m_pathIntensity * compensation * m_fade;
 
                 float signed = t - t0;
                 float world  = Mathf.Sqrt(h * h + signed * signed);
@@ -395,20 +395,20 @@ namespace BeamBMG
                 tris[ti++]=b; tris[ti++]=d; tris[ti++]=c;
             }
 
-            int bri = vc, ti2 = vc + Sides + 1;
-            verts[bri] = new Vector3(0,0,0);     normals[bri] = Vector3.back;
-            verts[ti2] = new Vector3(0,0,length); normals[ti2] = Vector3.forward;
+            int startCap = vc, endCap = vc + Sides + 1;
+            verts[startCap] = Vector3.zero;           normals[startCap] = Vector3.back;
+            verts[endCap]   = new Vector3(0,0,length); normals[endCap] = Vector3.forward;
             for (int s = 0; s < Sides; s++)
             {
-                verts[bri+1+s]   = verts[s];                    normals[bri+1+s] = Vector3.back;
-                verts[ti2+1+s]   = verts[(rings-1)*Sides+s];   normals[ti2+1+s] = Vector3.forward;
+                verts[startCap+1+s] = verts[s];                  normals[startCap+1+s] = Vector3.back;
+                verts[endCap+1+s]   = verts[(rings-1)*Sides+s];  normals[endCap+1+s] = Vector3.forward;
             }
             for (int s = 0; s < Sides; s++)
             {
                 int s2 = (s+1) % Sides;
                 // The two caps wind in opposite orders so each faces outward.
-                tris[ti++]=bri; tris[ti++]=bri+1+s2; tris[ti++]=bri+1+s;
-                tris[ti++]=ti2; tris[ti++]=ti2+1+s;  tris[ti++]=ti2+1+s2;
+                tris[ti++]=startCap; tris[ti++]=startCap+1+s2; tris[ti++]=startCap+1+s;
+                tris[ti++]=endCap;   tris[ti++]=endCap+1+s;    tris[ti++]=endCap+1+s2;
             }
 
             m.Clear();
@@ -441,7 +441,7 @@ namespace BeamBMG
 
             // The width follows m_shrink down toward zero. The floor keeps the scale from reaching
             // zero.
-            float dialScale = Mathf.Max(m_shrink, 0.0001f);
+            float widthScale = Mathf.Max(m_shrink, 0.0001f);
 
             for (int i = 0; i < Layers; i++)
             {
@@ -449,13 +449,13 @@ namespace BeamBMG
                 m_flareT[i].position   = m_origin;
                 m_flareT[i].rotation   = rot;
                 // The meshes are unit length, so the z scale is the real length, floored at 0.001.
-                m_flareT[i].localScale = new Vector3(dialScale, dialScale, Mathf.Max(flare, 0.001f));
+                m_flareT[i].localScale = new Vector3(widthScale, widthScale, Mathf.Max(flare, 0.001f));
 
                 if (m_shaftT[i] == null) continue;
                 m_shaftR[i].enabled    = showShaft;
                 m_shaftT[i].position   = shaftStart;
                 m_shaftT[i].rotation   = rot;
-                m_shaftT[i].localScale = new Vector3(dialScale, dialScale, Mathf.Max(shaft, 0.001f));
+                m_shaftT[i].localScale = new Vector3(widthScale, widthScale, Mathf.Max(shaft, 0.001f));
             }
         }
 
