@@ -278,7 +278,7 @@ namespace BeamBMG
             else
             {
                 // No gun to follow: the beam stays where it was fired.
-                BeamVisual.Spawn(origin, end, this, null, default(Vector3), default(Vector3));
+                BeamVisual.Spawn(origin, end, this);
             }
 
             PlayBlasterShot(origin);
@@ -519,10 +519,10 @@ namespace BeamBMG
                 // target is treated as the gun or shooter and passed through.
                 if (hits[i].distance < IgnoreNearDistance) continue;
 
-                var held = col.GetComponentInParent<FVRPhysicalObject>();
+                var owner = col.GetComponentInParent<FVRPhysicalObject>();
                 // Any firearm and any held object is passed through, so the beam does not stop on
                 // the shooter's own gun or hands.
-                if (held != null && (held is FVRFireArm || held.IsHeld))
+                if (owner != null && (owner is FVRFireArm || owner.IsHeld))
                     continue;
 
                 // Player hitboxes never stop the beam here; player harm is decided separately in
@@ -620,7 +620,7 @@ namespace BeamBMG
         {
             if (s_meaterState == null) return true;
             object st = s_meaterState.GetValue(meater);
-            return st == null ? true : (int)st != MeaterDead;
+            return st == null || (int)st != MeaterDead;
         }
 
         /// <summary>
@@ -630,9 +630,9 @@ namespace BeamBMG
         void DestroyMeater(AutoMeater meater, Collider struck, Vector3 point, Vector3 dir, int iff)
         {
             var hz = struck.GetComponentInParent<AutoMeaterHitZone>();
-            if (hz != null) hz.Damage(MakeDamage(point, dir, iff));
+            if (hz != null) hz.Damage(MakeMeaterDamage(point, dir, iff));
             if (meater.TerminalHitZone != null && meater.TerminalHitZone != hz)
-                meater.TerminalHitZone.Damage(MakeDamage(point, dir, iff));
+                meater.TerminalHitZone.Damage(MakeMeaterDamage(point, dir, iff));
         }
 
         /// <summary>
@@ -672,7 +672,7 @@ namespace BeamBMG
             return d;
         }
 
-        Damage MakeDamage(Vector3 point, Vector3 dir, int iff)
+        Damage MakeMeaterDamage(Vector3 point, Vector3 dir, int iff)
         {
             var d = new Damage();
             d.Class = Damage.DamageClass.Projectile;
