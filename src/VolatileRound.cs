@@ -78,7 +78,7 @@ namespace BeamBMG
         [Tooltip("Also play the game's grenade explosion for its light, sound and particles only (its damage is removed, so it never hurts Sosigs; Sosigs are only vaporised)")]
         public bool UseGameExplosion = true;
         [Tooltip("ItemID of a grenade whose explosion to use. Default is the M67 (PinnedGrenadeM67). Empty = the default")]
-        public string GameExplosionItemId = "PinnedGrenadeM67";
+        public string GameExplosionItemId = GameExplosion.DefaultItemId;
         [Tooltip("Keep the generated boom as well as the game's explosion sound. Off = it is muted when the game explosion has loaded (it still plays if none was found)")]
         public bool KeepGeneratedBoom = true;
 
@@ -279,14 +279,14 @@ namespace BeamBMG
                 }
                 else if (!heldOrHolster)                                // props and other damageables
                 {
-                    IFVRDamageable dmg = FindDamageable(col);
-                    if (dmg != null && !doneDamage.Contains(dmg) && HasLineOfSight(centre, p, col))
+                    IFVRDamageable damageable = FindDamageable(col);
+                    if (damageable != null && !doneDamage.Contains(damageable) && HasLineOfSight(centre, p, col))
                     {
-                        doneDamage.Add(dmg);
+                        doneDamage.Add(damageable);
                         // Damage fades to nothing at the edge. With radius 9, d 4.5 gives half
                         // of PropDamage and d 9 gives none.
-                        float f = PropDamage * (1f - Mathf.Clamp01(d / BlastRadius));
-                        if (f > 0f) dmg.Damage(MakeDamage(f, p, dir));
+                        float amount = PropDamage * (1f - Mathf.Clamp01(d / BlastRadius));
+                        if (amount > 0f) damageable.Damage(MakeDamage(amount, p, dir));
                     }
                 }
 
