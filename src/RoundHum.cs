@@ -163,9 +163,9 @@ namespace BeamBMG
             float[] trA = { 1f, 0.7f, 0.6f, 0.4f, 0.3f };
             float[] trP = { 1.7f, 0.4f, 3.3f, 5f, 2.6f };
 
-            float hsum = 0f, tsum = 0f;
+            float lowSum = 0f, tremSum = 0f;
             // Dividing by these sums keeps the drift and the tremolo within -1..1.
-            for (int k = 0; k < 5; k++) { hsum += lowA[k]; tsum += trA[k]; }
+            for (int k = 0; k < 5; k++) { lowSum += lowA[k]; tremSum += trA[k]; }
 
             for (int i = 0; i < len; i++)
             {
@@ -174,12 +174,12 @@ namespace BeamBMG
                 // Slow drift, slightly ragged
                 float low = 0f;
                 for (int k = 0; k < 5; k++)
-                    low += lowA[k] * Mathf.Sin(2f * Mathf.PI * lowF[k] * t + lowP[k]) / hsum;
+                    low += lowA[k] * Mathf.Sin(2f * Mathf.PI * lowF[k] * t + lowP[k]) / lowSum;
 
                 // Coil tremolo
                 float trem = 0f;
                 for (int k = 0; k < 5; k++)
-                    trem += trA[k] * Mathf.Sin(2f * Mathf.PI * trF[k] * t + trP[k]) / tsum;
+                    trem += trA[k] * Mathf.Sin(2f * Mathf.PI * trF[k] * t + trP[k]) / tremSum;
 
                 // Buzz tone, FM wobbled by the slow drift, then soft-clipped for a harsh edge
                 float hi = 0f;
